@@ -67,7 +67,7 @@ public sealed class Logger
     public void Log(InputRecord record)
     {
         // Если тип записи не в перечне логгируемых or контейнеры не указаны , то отказываемся от записи
-        if ((record.Level & _settings.RecordLevelsToLog) == RecordLevels.Unknown || record.AddToContainers == 0)
+        if ((record.Level & _settings.RecordLevelsToLog) == RecordLevels.None || record.AddToContainers == 0)
         {
             // A level outside RecordLevelsToLog or an empty container mask drops the record
             // silently.

@@ -379,7 +379,7 @@ internal class WriteToLanDocsExecutor : IExecutor, ISimLoggerReader
             return dataSet.Tables[0].Rows.Cast<DataRow>()
                 .Select(x => new OutputRecord
                 {
-                    Container = RecordContainers.OtherTarget, OtherContainerName = "WriteToLanDocs",
+                    Container = RecordContainers.OtherContainer, OtherContainerName = "WriteToLanDocs",
                     Level =
                         (RecordLevels)(string.IsNullOrWhiteSpace(serverObjectDefinition.RecordLevelsFieldName)
                         || !x.Table.Columns.Contains(serverObjectDefinition.RecordLevelsFieldName)

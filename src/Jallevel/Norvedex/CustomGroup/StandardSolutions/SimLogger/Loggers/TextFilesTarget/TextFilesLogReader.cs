@@ -21,7 +21,7 @@ internal class TextFilesLogReader
             return null;
         }
         // Only per-level subdirectories that match the filter and exist on disk are searched.
-        var onlyOurLevelsDirectories = Enum.GetValues(typeof(RecordLevels)).Cast<RecordLevels>().Where(x=>x!=RecordLevels.Unknown&&x!=RecordLevels.All).Where(x=>filter.Levels.HasFlag(x)).Select(x=>Path.Combine(upperLogDirectoryPath, Enum.GetName(x))).Union(new[]{"Common"}).Where(Directory.Exists);   
+        var onlyOurLevelsDirectories = Enum.GetValues(typeof(RecordLevels)).Cast<RecordLevels>().Where(x=>x!=RecordLevels.None&&x!=RecordLevels.All).Where(x=>filter.Levels.HasFlag(x)).Select(x=>Path.Combine(upperLogDirectoryPath, Enum.GetName(x))).Union(new[]{"Common"}).Where(Directory.Exists);   
         var records = onlyOurLevelsDirectories.SelectMany(x => Directory.GetFiles(x, "*.log"))
             .SelectMany(x =>
             {
