@@ -20,8 +20,9 @@ internal class TextFilesLogReader
         {
             return null;
         }
-        // Only per-level subdirectories that match the filter and exist on disk are searched.
-        var onlyOurLevelsDirectories = Enum.GetValues(typeof(RecordLevels)).Cast<RecordLevels>().Where(x=>x!=RecordLevels.None&&x!=RecordLevels.All).Where(x=>filter.Levels.HasFlag(x)).Select(x=>Path.Combine(upperLogDirectoryPath, Enum.GetName(x))).Union(new[]{"Common"}).Where(Directory.Exists);   
+        // The per-level subdirectories that match the filter and the common one are searched, where
+        // they exist on disk.
+        var onlyOurLevelsDirectories = Enum.GetValues(typeof(RecordLevels)).Cast<RecordLevels>().Where(x=>x!=RecordLevels.None&&x!=RecordLevels.All).Where(x=>filter.Levels.HasFlag(x)).Select(x=>Path.Combine(upperLogDirectoryPath, Enum.GetName(x))).Union(new[]{Path.Combine(upperLogDirectoryPath, "Common")}).Where(Directory.Exists);   
         var records = onlyOurLevelsDirectories.SelectMany(x => Directory.GetFiles(x, "*.log"))
             .SelectMany(x =>
             {
@@ -46,7 +47,7 @@ internal class TextFilesLogReader
                 } while (!isRead && DateTime.Now - operationStarted < maxOperationDuration);
                 return content;
             })
-            .Select(x => JsonSerializer.Deserialize(x, typeof(TextFileRecord)) as TextFileRecord).Where(x=>x!=null).DistinctBy(x=>x!.Guid);
+            .Select(x => JsonSerializer.Deserialize(x, typeof(TextFileRecord)) as TextFileRecord).Where(x=>x!=null&&(x.Level&filter.Levels)!=0).DistinctBy(x=>x!.Guid);
             
         if (filter.FromDateTime != null)
         {

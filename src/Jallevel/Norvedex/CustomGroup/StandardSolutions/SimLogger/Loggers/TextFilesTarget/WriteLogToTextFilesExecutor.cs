@@ -225,7 +225,7 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.SimLogger.Loggers.Text
                 {
                     var deletionTimeSpan = TimeSpan.FromDays(options.DeleteArchiveFilesTimeSpanInDays);
 
-                    var candidatesToDelete = Directory.GetFiles(archiveDirectoryPath, "* - archive.zip")
+                    var candidatesToDelete = Directory.GetFiles(archiveDirectoryPath, "*(в архиве с *).zip")
                                                       .Select(x => new FileInfo(x))
                                                       .Where(x => DateTime.Now - x.CreationTime > deletionTimeSpan).ToArray();
 
