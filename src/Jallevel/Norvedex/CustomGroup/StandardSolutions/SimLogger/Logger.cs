@@ -179,7 +179,7 @@ public sealed class Logger
                             // A container whose reader cannot be created is skipped without error.
                             if (readerClass != null)
                             {
-                                var logsFromExternal = readerClass.ReadLogs(filter).ToArray();
+                                var logsFromExternal = readerClass.ReadLogs(filter, containerOptions).ToArray();
                                 if(logsFromExternal.Any())
                                 {
                                     result.AddRange(logsFromExternal);

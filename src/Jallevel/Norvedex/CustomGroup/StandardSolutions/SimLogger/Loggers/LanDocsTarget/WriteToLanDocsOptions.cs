@@ -4,7 +4,7 @@ using LanDocs.Options;
 namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.SimLogger.Loggers.LanDocsTarget;
 
 /// <summary>
-/// Настройки для исполнителя WriteToLanDocsExecutor
+/// Настройки для исполнителя WriteLogToLanDocsExecutor
 /// </summary>
 public class WriteToLanDocsOptions
 {

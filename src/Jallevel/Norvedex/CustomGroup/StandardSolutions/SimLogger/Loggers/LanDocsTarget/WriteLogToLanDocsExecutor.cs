@@ -24,7 +24,7 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.SimLogger.Loggers.LanD
 /// <summary>
 /// Executor для фоновой тхребы, чтобы процессы, логирующие не ждали ответа
 /// </summary>
-internal class WriteToLanDocsExecutor : IExecutor, ISimLoggerReader
+internal class WriteLogToLanDocsExecutor : IExecutor, ISimLoggerReader
 {
     /// <summary>
     /// Состояние
@@ -54,10 +54,11 @@ internal class WriteToLanDocsExecutor : IExecutor, ISimLoggerReader
 
         var executionInputData = (ExecutionInputData)input;
 
-        // Parameters are looked up by the exact container name "WriteToLanDocsExecutor". A missing
+        // Parameters are looked up by the exact container name "LanDocs", whose task is
+        // "WriteLogToLanDocs". A missing
         // options list or no match both lead to the failure below.
         var curExecutorParameters = executionInputData.LoggerOptions.OtherContainersOptions?
-            .FirstOrDefault(x => x.Name == "WriteToLanDocsExecutor")
+            .FirstOrDefault(x => x.Name == "LanDocs")
             ?.Parameters;
 
         if (curExecutorParameters == default)
@@ -67,7 +68,7 @@ internal class WriteToLanDocsExecutor : IExecutor, ISimLoggerReader
                 Success = false,
                 Message =
                     "Входной параметр не является объектом типа ExecutionInputData, либо параметры для " +
-                    "WriteToLanDocsExecutor не переданы в исполнитель.",
+                    "LanDocs не переданы в исполнитель.",
                 OutputData = null
             });
         }
@@ -279,8 +280,25 @@ internal class WriteToLanDocsExecutor : IExecutor, ISimLoggerReader
     /// <see cref="ISimLoggerReader.ReadLogs"/>
     public IEnumerable<OutputRecord> ReadLogs(OutputRecordFilter filter, params Object[] inputs)
     {
-        // Expects the connection options first and the object definition second. Anything else
-        // gives an empty result.
+        // Expects the container's options, whose parameters hold both settings as JSON as in
+        // ExecuteAsync, or the connection options first and the object definition second. Anything
+        // else gives an empty result.
+        if (inputs is [OtherContainerOptions { Parameters: { } parameters }])
+        {
+            try
+            {
+                inputs = new Object[]
+                {
+                    JsonSerializer.Deserialize<LanDocsConnectionOptions>(parameters["ConnectionOptions"])!,
+                    JsonSerializer.Deserialize<WriteToLandocsServerObjectDefinition>(parameters["ServerObjectDefinition"])!
+                };
+            }
+            catch
+            {
+                return Array.Empty<OutputRecord>();
+            }
+        }
+
         if (inputs.Length < 2
             || inputs[0] is not LanDocsConnectionOptions lanDocsConnectionOptions
             || inputs[1] is not WriteToLandocsServerObjectDefinition serverObjectDefinition)
@@ -317,9 +335,10 @@ internal class WriteToLanDocsExecutor : IExecutor, ISimLoggerReader
 
         var constraintsForFiltering = new List<ConstraintElement>();
 
-        //Конструкция для удобства формирования фильтров
+        //Конструкция для удобства формирования фильтров. Every record's levels field holds
+        // 0x00000000 for None, so None is left out of the conditions.
         var arr = Enum.GetValues<RecordLevels>()
-            .Where(x => filter.Levels.HasFlag(x))
+            .Where(x => x != RecordLevels.None && filter.Levels.HasFlag(x))
             .Select(x => new ConstraintComparison(ComparisonOperation.LIKE, serverObjectDefinition.RecordLevelsFieldName,
                                                  ((Int32)x).ToString("X8")))
             .Cast<ConstraintElement>()

@@ -1,0 +1,97 @@
+using System.Text.Json;
+using Jallevel.Norvedex.CustomGroup.StandardSolutions.SimLogger;
+using Jallevel.Norvedex.CustomGroup.StandardSolutions.SimLogger.Loggers.LanDocsTarget;
+using Jallevel.Norvedex.CustomGroup.StandardSolutions.SimLoggerInterfaces.Records;
+using Jallevel.Norvedex.CustomGroup.StandardSolutions.SimLoggerInterfaces.Settings;
+using LanDocs.Options.Enums;
+using Xunit;
+
+namespace SimLogger.Tests;
+
+public class LanDocsTests
+{
+    // Each test has its own kind of object in the stand-in store.
+    private readonly WriteToLanDocsOptions _lanDocs = new() { ServerObjectDefinition = { LandocsLogsObjectName = "Logs" + Guid.NewGuid().ToString("N") } };
+
+    private Logger NewLogger(bool withConnectionOptions = true)
+    {
+        var parameters = new Dictionary<string, string> { ["ServerObjectDefinition"] = JsonSerializer.Serialize(_lanDocs.ServerObjectDefinition) };
+        if (withConnectionOptions)
+        {
+            parameters["ConnectionOptions"] = JsonSerializer.Serialize(_lanDocs.ConnectionOptions);
+        }
+
+        return new Logger(new LoggerOptions
+        {
+            ConsoleLogOptions = { Enabled = false },
+            OtherContainersOptions = new() { new OtherContainerOptions { Name = "LanDocs", Parameters = parameters } }
+        });
+    }
+
+    private static OutputRecord[] WaitForRecords(Logger logger, int count)
+    {
+        OutputRecord[] records = Array.Empty<OutputRecord>();
+        TextFilesTests.WaitFor(() => (records = logger.ReadLogs(new OutputRecordFilter())!).Length >= count);
+        return records;
+    }
+
+    [Theory]
+    [InlineData(LanDocsConnectionType.SOAP)]
+    [InlineData(LanDocsConnectionType.WebAPI)]
+    public void LoggedRecord_IsCreatedInLanDocsAndReadBack(LanDocsConnectionType connectionType)
+    {
+        _lanDocs.ConnectionOptions.ConnectionType = connectionType;
+        _lanDocs.ConnectionOptions.SOAPConnectionOptions.ServerAddress = "soap.lan";
+        _lanDocs.ConnectionOptions.WebAPIConnectionOptions.ServerAddress = "api.lan";
+        var logger = NewLogger();
+
+        logger.LogWarning("Slow answer", "Gateway", additionalInformation: new() { ["ms"] = "900" });
+
+        var record = Assert.Single(WaitForRecords(logger, 1));
+        Assert.Equal((RecordContainers.OtherContainer, RecordLevels.Warning, "Gateway", "Slow answer"), (record.Container, record.Level, record.SenderId, record.Message));
+        Assert.Equal(new Dictionary<string, string> { ["ms"] = "900" }, record.AdditionalInformation);
+    }
+
+    [Fact]
+    public void ReadLogs_FiltersByLevelsAndSender()
+    {
+        _lanDocs.ConnectionOptions.SOAPConnectionOptions.ServerAddress = "soap.lan";
+        var logger = NewLogger();
+        logger.LogInfo("info", "Web.Front");
+        logger.LogError("error", "Web.Back");
+        logger.LogWarning("warning", "Db");
+        WaitForRecords(logger, 3);
+
+        string[] Read(OutputRecordFilter filter) => logger.ReadLogs(filter)!.Select(x => x.Message!).Order().ToArray();
+
+        Assert.Equal(new[] { "error" }, Read(new OutputRecordFilter { Levels = RecordLevels.Error }));
+        Assert.Equal(new[] { "error", "warning" }, Read(new OutputRecordFilter { Levels = RecordLevels.Error | RecordLevels.Warning }));
+        Assert.Equal(new[] { "error", "info" }, Read(new OutputRecordFilter { SenderIdContains = "Web." }));
+    }
+
+    [Theory]
+    [InlineData(false, LanDocsConnectionType.SOAP, "ConnectionOptions не переданы")]
+    [InlineData(true, (LanDocsConnectionType)99, "Ошибка записи лога в LanDocs")]
+    public void BadConnectionSettings_GiveFailedResultAndWriteNothing(bool withConnectionOptions, LanDocsConnectionType connectionType, string expectedReport)
+    {
+        _lanDocs.ConnectionOptions.ConnectionType = connectionType;
+        _lanDocs.ConnectionOptions.SOAPConnectionOptions.ServerAddress = "soap.lan";
+        var errors = new StringWriter();
+        var previous = Console.Error;
+        Console.SetError(errors);
+        try
+        {
+            NewLogger(withConnectionOptions).LogError("lost");
+
+            TextFilesTests.WaitFor(() => errors.ToString().Contains("WriteLogToLanDocs не выполнена"));
+            Assert.Contains(expectedReport, errors.ToString());
+        }
+        finally
+        {
+            Console.SetError(previous);
+        }
+
+        _lanDocs.ConnectionOptions.ConnectionType = LanDocsConnectionType.SOAP;
+        Assert.Empty(NewLogger().ReadLogs(new OutputRecordFilter())!);
+    }
+}
