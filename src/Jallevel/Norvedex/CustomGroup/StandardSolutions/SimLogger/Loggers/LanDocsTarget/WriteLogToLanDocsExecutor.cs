@@ -55,8 +55,7 @@ internal class WriteLogToLanDocsExecutor : IExecutor, ISimLoggerReader
         var executionInputData = (ExecutionInputData)input;
 
         // Parameters are looked up by the exact container name "LanDocs", whose task is
-        // "WriteLogToLanDocs". A missing
-        // options list or no match both lead to the failure below.
+        // "WriteLogToLanDocs". A missing options list or no match both lead to the failure below.
         var curExecutorParameters = executionInputData.LoggerOptions.OtherContainersOptions?
             .FirstOrDefault(x => x.Name == "LanDocs")
             ?.Parameters;
