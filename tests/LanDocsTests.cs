@@ -31,7 +31,7 @@ public class LanDocsTests
     private static OutputRecord[] WaitForRecords(Logger logger, int count)
     {
         OutputRecord[] records = Array.Empty<OutputRecord>();
-        TextFilesTests.WaitFor(() => (records = logger.ReadLogs(new OutputRecordFilter())!).Length >= count);
+        TestHelpers.WaitFor(() => (records = logger.ReadLogs(new OutputRecordFilter())!).Length >= count);
         return records;
     }
 
@@ -76,20 +76,13 @@ public class LanDocsTests
     {
         _lanDocs.ConnectionOptions.ConnectionType = connectionType;
         _lanDocs.ConnectionOptions.SOAPConnectionOptions.ServerAddress = "soap.lan";
-        var errors = new StringWriter();
-        var previous = Console.Error;
-        Console.SetError(errors);
-        try
+        TestHelpers.WithStandardError(errors =>
         {
             NewLogger(withConnectionOptions).LogError("lost");
 
-            TextFilesTests.WaitFor(() => errors.ToString().Contains("WriteLogToLanDocs не выполнена"));
+            TestHelpers.WaitFor(() => errors.ToString().Contains("WriteLogToLanDocs не выполнена"));
             Assert.Contains(expectedReport, errors.ToString());
-        }
-        finally
-        {
-            Console.SetError(previous);
-        }
+        });
 
         _lanDocs.ConnectionOptions.ConnectionType = LanDocsConnectionType.SOAP;
         Assert.Empty(NewLogger().ReadLogs(new OutputRecordFilter())!);

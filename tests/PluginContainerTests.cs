@@ -63,7 +63,7 @@ public class PluginContainerTests : IDisposable
         logger.LogError("error to plugin", "Sender");
 
         OutputRecord[] records = Array.Empty<OutputRecord>();
-        TextFilesTests.WaitFor(() => (records = logger.ReadLogs(new OutputRecordFilter())!).Length == 2);
+        TestHelpers.WaitFor(() => (records = logger.ReadLogs(new OutputRecordFilter())!).Length == 2);
         Assert.Equal(new[] { "to plugin", "error to plugin" }, records.Select(x => x.Message));
         Assert.Equal("error to plugin", Assert.Single(logger.ReadLogs(new OutputRecordFilter { Levels = RecordLevels.Error })!).Message);
         // The records went to the copy loaded from the folder, not to this assembly's own type.
@@ -73,21 +73,14 @@ public class PluginContainerTests : IDisposable
     [Fact]
     public void ContainerWithoutExecutor_IsSkippedByReadAndReportedByQueue()
     {
-        var errors = new StringWriter();
-        var previous = Console.Error;
-        Console.SetError(errors);
-        try
+        TestHelpers.WithStandardError(errors =>
         {
             var logger = NewLogger("Missing");
 
             logger.LogInfo("nowhere");
 
-            TextFilesTests.WaitFor(() => errors.ToString().Contains("не найден исполнитель WriteLogToMissingExecutor"));
+            TestHelpers.WaitFor(() => errors.ToString().Contains("не найден исполнитель WriteLogToMissingExecutor"));
             Assert.Empty(logger.ReadLogs(new OutputRecordFilter { Container = RecordContainers.OtherContainer })!);
-        }
-        finally
-        {
-            Console.SetError(previous);
-        }
+        });
     }
 }

@@ -15,16 +15,6 @@ public class TextFilesTests : IDisposable
         Directory.Delete(_directory, true);
     }
 
-    internal static void WaitFor(Func<bool> condition)
-    {
-        var started = DateTime.Now;
-        while (!condition())
-        {
-            Assert.True(DateTime.Now - started < TimeSpan.FromSeconds(10), "Timed out.");
-            Thread.Sleep(20);
-        }
-    }
-
     private Logger NewLogger(Action<TextFilesOptions>? set = null)
     {
         var options = new LoggerOptions { ConsoleLogOptions = { Enabled = false }, TextFilesOptions = { Enabled = true, LogsDirectoryAbsolutePath = _directory } };
@@ -46,7 +36,7 @@ public class TextFilesTests : IDisposable
         logger.LogError("Disk full", "Storage", internalException: new IOException("no space"), additionalInformation: new() { ["disk"] = "C" });
 
         OutputRecord[] records = Array.Empty<OutputRecord>();
-        WaitFor(() => (records = logger.ReadLogs(new OutputRecordFilter())!).Length > 0 && Files("Error").Length > 0);
+        TestHelpers.WaitFor(() => (records = logger.ReadLogs(new OutputRecordFilter())!).Length > 0 && Files("Error").Length > 0);
         var today = DateTime.Today.ToString("yyyy-MM-dd");
         Assert.Equal(new[] { $"{today}.Common.0.log" }, Files("Common"));
         Assert.Equal(new[] { $"{today}.Error.0.log" }, Files("Error"));
@@ -66,7 +56,7 @@ public class TextFilesTests : IDisposable
         Thread.Sleep(50);
         logger.LogError("late error", "Web.Back");
         logger.LogWarning("late warning", "Db");
-        WaitFor(() => logger.ReadLogs(new OutputRecordFilter())!.Length == 3);
+        TestHelpers.WaitFor(() => logger.ReadLogs(new OutputRecordFilter())!.Length == 3);
 
         string[] Read(OutputRecordFilter filter) => logger.ReadLogs(filter)!.Select(x => x.Message!).ToArray();
 
@@ -86,7 +76,7 @@ public class TextFilesTests : IDisposable
         logger.LogInfo("second");
 
         var today = DateTime.Today.ToString("yyyy-MM-dd");
-        WaitFor(() => Files("Information").Length == 2);
+        TestHelpers.WaitFor(() => Files("Information").Length == 2);
         Assert.Equal(new[] { $"{today}.Information.0.log", $"{today}.Information.1.log" }, Files("Information").Order());
     }
 
@@ -124,7 +114,7 @@ public class TextFilesTests : IDisposable
         logger.LogWarning("skipped");
         logger.LogError("written");
 
-        WaitFor(() => Files("Error").Length > 0);
+        TestHelpers.WaitFor(() => Files("Error").Length > 0);
         Assert.Equal("written", Assert.Single(logger.ReadLogs(new OutputRecordFilter())!).Message);
         Assert.Empty(Files("Warning"));
     }
@@ -132,23 +122,16 @@ public class TextFilesTests : IDisposable
     [Fact]
     public void NoLogsFolder_WritesNothingAndQueueReportsIt()
     {
-        var errors = new StringWriter();
-        var previous = Console.Error;
-        Console.SetError(errors);
-        try
+        TestHelpers.WithStandardError(errors =>
         {
             var logger = new Logger(new LoggerOptions { ConsoleLogOptions = { Enabled = false }, TextFilesOptions = { Enabled = true } });
 
             logger.LogInfo("nowhere");
 
-            WaitFor(() => errors.ToString().Contains("WriteLogToTextFiles"));
+            TestHelpers.WaitFor(() => errors.ToString().Contains("WriteLogToTextFiles"));
             Assert.Contains("TextFilesOptions", errors.ToString());
             Assert.False(Directory.Exists("Common"));
             Assert.Empty(logger.ReadLogs(new OutputRecordFilter())!);
-        }
-        finally
-        {
-            Console.SetError(previous);
-        }
+        });
     }
 }

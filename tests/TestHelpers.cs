@@ -1,0 +1,32 @@
+using Xunit;
+
+namespace SimLogger.Tests;
+
+internal static class TestHelpers
+{
+    internal static void WaitFor(Func<bool> condition)
+    {
+        var started = DateTime.Now;
+        while (!condition())
+        {
+            Assert.True(DateTime.Now - started < TimeSpan.FromSeconds(10), "Timed out.");
+            Thread.Sleep(20);
+        }
+    }
+
+    /// <summary> Runs the action with standard error, where the queue reports, going to a writer. </summary>
+    internal static void WithStandardError(Action<StringWriter> action)
+    {
+        var errors = new StringWriter();
+        var previous = Console.Error;
+        Console.SetError(errors);
+        try
+        {
+            action(errors);
+        }
+        finally
+        {
+            Console.SetError(previous);
+        }
+    }
+}
