@@ -1,3 +1,4 @@
+using Jallevel.Norvedex.CustomGroup.StandardSolutions.SimLogger.Loggers.LanDocsTarget;
 using Jallevel.Norvedex.CustomGroup.StandardSolutions.SimLoggerInterfaces.Records;
 using Jallevel.Norvedex.CustomGroup.StandardSolutions.SimLoggerInterfaces.Settings;
 
@@ -29,9 +30,7 @@ public static class ConstantsAndExtensions
         {
             ExceptionsDisplayTypes.InternalName => "InternalException",
             ExceptionsDisplayTypes.OnlyMessage => exception.Message,
-            // "Ошибки: A -> Ошибки: B" for an exception A with the inner exception B.
-            ExceptionsDisplayTypes.MessageAndParent => "Ошибки: " + exception.Message
-                + (exception.InnerException is null ? string.Empty : " -> " + exception.InnerException.GetExceptionString(displayType)),
+            ExceptionsDisplayTypes.MessageAndParent => WriteLogToLanDocsExecutor.GetAllErrorsFromException(exception),
             ExceptionsDisplayTypes.Detail => exception.ToString(),
             _ => string.Empty
         };
