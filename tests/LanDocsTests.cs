@@ -28,13 +28,6 @@ public class LanDocsTests
         });
     }
 
-    private static OutputRecord[] WaitForRecords(Logger logger, int count)
-    {
-        OutputRecord[] records = Array.Empty<OutputRecord>();
-        TestHelpers.WaitFor(() => (records = logger.ReadLogs(new OutputRecordFilter())!).Length >= count);
-        return records;
-    }
-
     [Theory]
     [InlineData(LanDocsConnectionType.SOAP)]
     [InlineData(LanDocsConnectionType.WebAPI)]
@@ -47,7 +40,7 @@ public class LanDocsTests
 
         logger.LogWarning("Slow answer", "Gateway", additionalInformation: new() { ["ms"] = "900" });
 
-        var record = Assert.Single(WaitForRecords(logger, 1));
+        var record = Assert.Single(TestHelpers.WaitForRecords(logger, 1));
         Assert.Equal((RecordContainers.OtherContainer, RecordLevels.Warning, "Gateway", "Slow answer"), (record.Container, record.Level, record.SenderId, record.Message));
         Assert.Equal(new Dictionary<string, string> { ["ms"] = "900" }, record.AdditionalInformation);
     }
@@ -60,7 +53,7 @@ public class LanDocsTests
         logger.LogInfo("info", "Web.Front");
         logger.LogError("error", "Web.Back");
         logger.LogWarning("warning", "Db");
-        WaitForRecords(logger, 3);
+        TestHelpers.WaitForRecords(logger, 3);
 
         string[] Read(OutputRecordFilter filter) => logger.ReadLogs(filter)!.Select(x => x.Message!).Order().ToArray();
 

@@ -62,8 +62,7 @@ public class PluginContainerTests : IDisposable
         logger.LogInfo("to plugin", "Sender");
         logger.LogError("error to plugin", "Sender");
 
-        OutputRecord[] records = Array.Empty<OutputRecord>();
-        TestHelpers.WaitFor(() => (records = logger.ReadLogs(new OutputRecordFilter())!).Length == 2);
+        var records = TestHelpers.WaitForRecords(logger, 2);
         Assert.Equal(new[] { "to plugin", "error to plugin" }, records.Select(x => x.Message));
         Assert.Equal("error to plugin", Assert.Single(logger.ReadLogs(new OutputRecordFilter { Levels = RecordLevels.Error })!).Message);
         // The records went to the copy loaded from the folder, not to this assembly's own type.

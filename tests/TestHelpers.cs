@@ -1,3 +1,5 @@
+using Jallevel.Norvedex.CustomGroup.StandardSolutions.SimLogger;
+using Jallevel.Norvedex.CustomGroup.StandardSolutions.SimLoggerInterfaces.Records;
 using Xunit;
 
 namespace SimLogger.Tests;
@@ -12,6 +14,14 @@ internal static class TestHelpers
             Assert.True(DateTime.Now - started < TimeSpan.FromSeconds(10), "Timed out.");
             Thread.Sleep(20);
         }
+    }
+
+    /// <summary> Waits until the logger reads back at least this many records, and returns them. </summary>
+    internal static OutputRecord[] WaitForRecords(Logger logger, int count)
+    {
+        OutputRecord[] records = Array.Empty<OutputRecord>();
+        WaitFor(() => (records = logger.ReadLogs(new OutputRecordFilter())!).Length >= count);
+        return records;
     }
 
     /// <summary> Runs the action with standard error, where the queue reports, going to a writer. </summary>

@@ -35,8 +35,8 @@ public class TextFilesTests : IDisposable
 
         logger.LogError("Disk full", "Storage", internalException: new IOException("no space"), additionalInformation: new() { ["disk"] = "C" });
 
-        OutputRecord[] records = Array.Empty<OutputRecord>();
-        TestHelpers.WaitFor(() => (records = logger.ReadLogs(new OutputRecordFilter())!).Length > 0 && Files("Error").Length > 0);
+        var records = TestHelpers.WaitForRecords(logger, 1);
+        TestHelpers.WaitFor(() => Files("Error").Length > 0);
         var today = DateTime.Today.ToString("yyyy-MM-dd");
         Assert.Equal(new[] { $"{today}.Common.0.log" }, Files("Common"));
         Assert.Equal(new[] { $"{today}.Error.0.log" }, Files("Error"));
@@ -56,7 +56,7 @@ public class TextFilesTests : IDisposable
         Thread.Sleep(50);
         logger.LogError("late error", "Web.Back");
         logger.LogWarning("late warning", "Db");
-        TestHelpers.WaitFor(() => logger.ReadLogs(new OutputRecordFilter())!.Length == 3);
+        TestHelpers.WaitForRecords(logger, 3);
 
         string[] Read(OutputRecordFilter filter) => logger.ReadLogs(filter)!.Select(x => x.Message!).ToArray();
 
