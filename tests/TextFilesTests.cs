@@ -107,16 +107,38 @@ public class TextFilesTests : IDisposable
     }
 
     [Fact]
-    public void RecordOutsideWriteLevels_IsNotWritten()
+    public void RecordOutsideWriteLevels_IsNotWrittenAndQueueReportsTheSetting()
     {
-        var logger = NewLogger(options => options.WriteLevels = RecordLevels.Error);
+        TestHelpers.WithStandardError(errors =>
+        {
+            var logger = NewLogger(options => options.WriteLevels = RecordLevels.Error);
 
-        logger.LogWarning("skipped");
-        logger.LogError("written");
+            logger.LogWarning("skipped");
+            logger.LogError("written");
 
-        TestHelpers.WaitFor(() => Files("Error").Length > 0);
-        Assert.Equal("written", Assert.Single(logger.ReadLogs(new OutputRecordFilter())!).Message);
-        Assert.Empty(Files("Warning"));
+            TestHelpers.WaitFor(() => Files("Error").Length > 0);
+            Assert.Equal("written", Assert.Single(logger.ReadLogs(new OutputRecordFilter())!).Message);
+            Assert.Empty(Files("Warning"));
+            Assert.Contains("Лог указанного уровня Warning не подлежит записи в файлы в соответствии с текущими настройками TextFilesOptions", errors.ToString());
+        });
+    }
+
+    [Fact]
+    public void LevelFileAlone_IsWrittenWithoutReport()
+    {
+        TestHelpers.WithStandardError(errors =>
+        {
+            var logger = NewLogger(options => (options.WriteToCommonFile, options.WriteLevels) = (false, RecordLevels.Information));
+
+            logger.LogInfo("level only");
+            // The refused record's task runs after the first one has finished and been reported.
+            logger.LogDebug("refused");
+
+            TestHelpers.WaitFor(() => errors.ToString().Contains("Debug"));
+            Assert.Single(Files("Information"));
+            Assert.Empty(Files("Common"));
+            Assert.Single(errors.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
+        });
     }
 
     [Fact]

@@ -102,7 +102,7 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.SimLogger.Loggers.Text
                 return Task.FromResult(new ExecutionResult
                                        {
                                            Success = false,
-                                           Message = "Лог указанного уровня " + record.Level + " не подлежит записи в файлы в соответствии с текущими настройками ConsoleLogOptions"
+                                           Message = "Лог указанного уровня " + record.Level + " не подлежит записи в файлы в соответствии с текущими настройками TextFilesOptions"
                                        });
             }
             
@@ -150,8 +150,7 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.SimLogger.Loggers.Text
                     {
                         WriteToFile(commonFileAbsolutePath, content);
 
-                        // The result counts as successful only when the common file is written. A
-                        // write to a level file alone leaves Success false even when it works.
+                        // A write that works to either file makes the result successful.
                         successfulWriting = true;
                     }
                     catch (Exception exception)
@@ -173,6 +172,8 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.SimLogger.Loggers.Text
                     try
                     {
                         WriteToFile(levelFileAbsolutePath, content);
+
+                        successfulWriting = true;
                     }
                     catch (Exception exception)
                     {
