@@ -46,9 +46,11 @@ public class LanDocsTests
     }
 
     [Fact]
-    public void ReadLogs_FiltersByLevelsAndSender()
+    public void ReadLogs_FiltersByLevelsSenderAndDates()
     {
         _lanDocs.ConnectionOptions.SOAPConnectionOptions.ServerAddress = "soap.lan";
+        _lanDocs.ServerObjectDefinition.DateTimeFormat = "yyyy-MM-dd HH:mm:ss.fff";
+        var started = DateTime.Now.AddSeconds(-1);
         var logger = NewLogger();
         logger.LogInfo("info", "Web.Front");
         logger.LogError("error", "Web.Back");
@@ -60,6 +62,8 @@ public class LanDocsTests
         Assert.Equal(new[] { "error" }, Read(new OutputRecordFilter { Levels = RecordLevels.Error }));
         Assert.Equal(new[] { "error", "warning" }, Read(new OutputRecordFilter { Levels = RecordLevels.Error | RecordLevels.Warning }));
         Assert.Equal(new[] { "error", "info" }, Read(new OutputRecordFilter { SenderIdContains = "Web." }));
+        Assert.Equal(new[] { "error", "info", "warning" }, Read(new OutputRecordFilter { FromDateTime = started }));
+        Assert.Empty(Read(new OutputRecordFilter { ToDateTime = started }));
     }
 
     [Theory]

@@ -6,12 +6,12 @@ namespace SimLogger.Tests;
 
 internal static class TestHelpers
 {
-    internal static void WaitFor(Func<bool> condition)
+    internal static void WaitFor(Func<bool> condition, int seconds = 10)
     {
         var started = DateTime.Now;
         while (!condition())
         {
-            Assert.True(DateTime.Now - started < TimeSpan.FromSeconds(10), "Timed out.");
+            Assert.True(DateTime.Now - started < TimeSpan.FromSeconds(seconds), "Timed out.");
             Thread.Sleep(20);
         }
     }

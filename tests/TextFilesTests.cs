@@ -57,6 +57,8 @@ public class TextFilesTests : IDisposable
         logger.LogError("late error", "Web.Back");
         logger.LogWarning("late warning", "Db");
         TestHelpers.WaitForRecords(logger, 3);
+        // A blank line and a partly written one are skipped.
+        File.AppendAllText(Path.Combine(_directory, "Common", Files("Common")[0]), Environment.NewLine + "{\"Message\":\"cut");
 
         string[] Read(OutputRecordFilter filter) => logger.ReadLogs(filter)!.Select(x => x.Message!).ToArray();
 
@@ -85,10 +87,14 @@ public class TextFilesTests : IDisposable
     {
         var oldLog = Path.Combine(_directory, "Common", "2020-01-01.Common.0.log");
         var oldZip = Path.Combine(_directory, "Archive", "2020-01-01.Debug.0.log(в архиве с 2020-01-05 00-00-00-000).zip");
+        // A log left in its temporary folder by an earlier run that failed to zip it.
+        var leftLog = Path.Combine(_directory, "Archive", "~temp-2020-01-01Warning0log", "2020-01-01.Warning.0.log");
         Directory.CreateDirectory(Path.GetDirectoryName(oldLog)!);
-        Directory.CreateDirectory(Path.GetDirectoryName(oldZip)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(leftLog)!);
         File.WriteAllText(oldLog, "old");
         File.WriteAllText(oldZip, "old");
+        File.WriteAllText(leftLog, "left");
+        File.SetLastWriteTime(leftLog, DateTime.Now.AddDays(-3));
         File.SetCreationTime(oldLog, DateTime.Now.AddDays(-3));
         File.SetCreationTime(oldZip, DateTime.Now.AddDays(-3));
         var logger = NewLogger(options => (options.ArchivingTimeSpanInDays, options.DeleteArchiveFilesTimeSpanInDays) = (2, 2));
@@ -104,6 +110,7 @@ public class TextFilesTests : IDisposable
         using var archive = ZipFile.OpenRead(Path.Combine(_directory, "Archive", zip));
         Assert.Equal("2020-01-01.Common.0.log", Assert.Single(archive.Entries).Name);
         Assert.DoesNotContain(Path.GetFileName(oldZip), Files("Archive"));
+        Assert.Single(Files("Archive"), x => x.StartsWith("2020-01-01.Warning.0.log(в архиве с "));
     }
 
     [Fact]
@@ -138,6 +145,21 @@ public class TextFilesTests : IDisposable
             Assert.Single(Files("Information"));
             Assert.Empty(Files("Common"));
             Assert.Single(errors.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
+        });
+    }
+
+    [Fact]
+    public void UnwritableFile_IsReportedAfterRetries()
+    {
+        TestHelpers.WithStandardError(errors =>
+        {
+            var logger = NewLogger(options => options.WriteToSeparateFilesByLevel = false);
+            // A folder in place of today's file: every append fails.
+            Directory.CreateDirectory(Path.Combine(_directory, "Common", DateTime.Today.ToString("yyyy-MM-dd") + ".Common.0.log"));
+
+            logger.LogInfo("lost");
+
+            TestHelpers.WaitFor(() => errors.ToString().Contains("Ошибка записи лога в общий файл"), 20);
         });
     }
 

@@ -38,7 +38,7 @@ namespace Jallevel.Norvedex.Talbevia.SimLogger
         /// <summary>
         /// Типы, которые инициализируют чтение логов внешних библиотек
         /// </summary>
-        private List<Type> OtherLogReaderTypesCache { get; } = new List<Type>();
+        private Dictionary<string, Type> OtherLogReaderTypesCache { get; } = new Dictionary<string, Type>();
 
         /// <param name="options">Настройки текущей работы записи сообщения в лог</param>
         public Logger(LoggerOptions? options = null)
@@ -270,7 +270,7 @@ namespace Jallevel.Norvedex.Talbevia.SimLogger
                                 var readerName = TaskPrefix + otherContainer.Name + "Executor";
                                 // Reader types are cached by name so each plug-in assembly is
                                 // loaded once, not on every read.
-                                var currentTypeMap = OtherLogReaderTypesCache.FirstOrDefault(x => x.Name == readerName);
+                                var currentTypeMap = OtherLogReaderTypesCache.GetValueOrDefault(readerName);
 
                                 if (currentTypeMap == null)
                                 {
@@ -286,9 +286,13 @@ namespace Jallevel.Norvedex.Talbevia.SimLogger
                                         continue; // Такие кейсы возможны с мусорными сообщениями, лучше их конкретно игнорировать.
                                     }
 
-                                    // The search covers subfolders of the plug-in folder; GetFiles
-                                    // throws if that folder does not exist, and this call is
-                                    // outside the try.
+                                    // The search covers subfolders of the plug-in folder; a store
+                                    // without that folder is skipped.
+                                    if (!Directory.Exists(Path.Combine(_settings.OtherContainersDirectory, TaskPrefix + otherContainer.Name + "Executor")))
+                                    {
+                                        continue;
+                                    }
+
                                     var pathForUse = Directory
                                         .GetFiles(
                                             Path.Combine(_settings.OtherContainersDirectory, TaskPrefix + otherContainer.Name + "Executor"),
@@ -318,7 +322,7 @@ namespace Jallevel.Norvedex.Talbevia.SimLogger
 
                                         if (currentTypeMap != null)
                                         {
-                                            OtherLogReaderTypesCache.Add(currentTypeMap);
+                                            OtherLogReaderTypesCache[readerName] = currentTypeMap;
                                         }
                                         else
                                         {

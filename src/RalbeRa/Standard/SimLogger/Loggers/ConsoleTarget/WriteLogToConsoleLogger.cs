@@ -10,6 +10,10 @@ namespace RalbeRa.Standard.SimLogger.Loggers.ConsoleTarget;
 /// </summary>
 internal class WriteLogToConsoleLogger
 {
+    // The console colour is shared by every thread, so setting it, writing and resetting it
+    // happen under one lock.
+    private static readonly object ConsoleLock = new();
+
     public void WriteLog(InputRecord record, ConsoleLogOptions options)
     {
         // When any standard stream is redirected, console colours are left unchanged, here and in
@@ -59,20 +63,23 @@ internal class WriteLogToConsoleLogger
             if (record.InternalException != null)
                 resultString.Append(record.InternalException.GetExceptionString(options.InternalExceptionsDisplay));
 
-            // Checks run from most to least severe, so a record with several flags takes the
-            // colour of the highest one.
-            if (options.ColorizeConsoleOutput && !writeColorized)
-                Console.ForegroundColor =
-                    record.Level.HasFlag(RecordLevels.Error) ? ConsoleColor.DarkRed :
-                    record.Level.HasFlag(RecordLevels.Warning) ? ConsoleColor.DarkYellow :
-                    record.Level.HasFlag(RecordLevels.Info) ? ConsoleColor.Gray :
-                    ConsoleColor.DarkGray;
+            lock (ConsoleLock)
+            {
+                // Checks run from most to least severe, so a record with several flags takes the
+                // colour of the highest one.
+                if (options.ColorizeConsoleOutput && !writeColorized)
+                    Console.ForegroundColor =
+                        record.Level.HasFlag(RecordLevels.Error) ? ConsoleColor.DarkRed :
+                        record.Level.HasFlag(RecordLevels.Warning) ? ConsoleColor.DarkYellow :
+                        record.Level.HasFlag(RecordLevels.Info) ? ConsoleColor.Gray :
+                        ConsoleColor.DarkGray;
 
-            Console.WriteLine(resultString.ToString());
+                Console.WriteLine(resultString.ToString());
 
-            // Colour is reset to Gray, not to the console's previous colour.
-            if (options.ColorizeConsoleOutput && !writeColorized)
-                Console.ForegroundColor = ConsoleColor.Gray;
+                // Colour is reset to Gray, not to the console's previous colour.
+                if (options.ColorizeConsoleOutput && !writeColorized)
+                    Console.ForegroundColor = ConsoleColor.Gray;
+            }
         }
         catch (Exception e)
         {

@@ -278,20 +278,20 @@ namespace RalbeRa.Standard.SimLogger.Loggers.LanDocsTarget
                     )).ToArray()
             ));
 
-            // Both bounds are exclusive (More and Less) and are sent in round-trip "O" format. The
-            // comparison only lines up with the stored value when DateTimeFormat keeps its default
-            // "O".
+            // Both bounds are exclusive (More and Less) and are sent in the DateTimeFormat the
+            // entries were written with.
+            string dateTimeFormat = string.IsNullOrWhiteSpace(objectDefinition.DateTimeFormat) ? "O" : objectDefinition.DateTimeFormat;
             if (filter.FromDateTime.HasValue)
                 queryConstraints.Add(new ConstraintComparison(
                     LanDocs.Constraints.Operations.ComparisonOperation.More,
                     objectDefinition.RegistrationDateTimeFieldName,
-                    filter.FromDateTime.Value.ToString("O")));
+                    filter.FromDateTime.Value.ToString(dateTimeFormat)));
 
             if (filter.ToDateTime.HasValue)
                 queryConstraints.Add(new ConstraintComparison(
                     LanDocs.Constraints.Operations.ComparisonOperation.Less,
                     objectDefinition.RegistrationDateTimeFieldName,
-                    filter.ToDateTime.Value.ToString("O")));
+                    filter.ToDateTime.Value.ToString(dateTimeFormat)));
 
             if (!string.IsNullOrWhiteSpace(filter.SenderIdContains))
                 queryConstraints.Add(new ConstraintComparison(
@@ -343,7 +343,7 @@ namespace RalbeRa.Standard.SimLogger.Loggers.LanDocsTarget
                             }
                             .Contains(y.ColumnName))
                             .ToDictionary(y => y.ColumnName, y => x[y.ColumnName].ToString() ?? string.Empty)
-                    });
+                    }).ToArray();
             }
             catch { return Array.Empty<OutputRecord>(); }
         }

@@ -56,7 +56,18 @@ namespace RalbeRa.Standard.SimLogger.Loggers.TextFilesTarget
 
                     return readedLines;
                 })
-                .Select(x => JsonSerializer.Deserialize(x, typeof(TextFileRecord)) as TextFileRecord)
+                // A blank or partly written line, such as one a writer is still appending, is skipped.
+                .Select(x =>
+                {
+                    try
+                    {
+                        return JsonSerializer.Deserialize(x, typeof(TextFileRecord)) as TextFileRecord;
+                    }
+                    catch (JsonException)
+                    {
+                        return null;
+                    }
+                })
                 .Where(x => x != null)
                 .DistinctBy(x => x.Guid);
 

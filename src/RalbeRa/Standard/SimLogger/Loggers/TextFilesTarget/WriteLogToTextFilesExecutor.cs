@@ -74,6 +74,7 @@ internal class WriteLogToTextFilesExecutor : IExecutor
                           $" общий путь для хранения файлов лога."
             });
 
+        bool archivingStarted = false;
         try
         {
             bool awaitedRecordIsWritten = false;
@@ -125,6 +126,7 @@ internal class WriteLogToTextFilesExecutor : IExecutor
                 });
 
             IsArchivingProcessRunning = true;
+            archivingStarted = true;
             string pathToArchiveFolder = Path.Combine(options.LogsDirectoryAbsolutePath!, "Archive");
             if (!Directory.Exists(pathToArchiveFolder))
                 Directory.CreateDirectory(pathToArchiveFolder);
@@ -162,6 +164,9 @@ internal class WriteLogToTextFilesExecutor : IExecutor
         }
         catch (Exception e)
         {
+            // Only the call that set the flag clears it, so later calls archive again.
+            if (archivingStarted)
+                IsArchivingProcessRunning = false;
             _state["Ошибка"] = e.Message;
             _state["Трассировка ошибки"] = e.StackTrace ?? string.Empty;
             _state["Исходный лог"] = JsonSerializer.Serialize(record);
@@ -226,7 +231,7 @@ internal class WriteLogToTextFilesExecutor : IExecutor
 
     /// <summary>
     /// Retries the append up to 100 times, 100 ms apart, about 10 s in total, to wait out a file
-    /// held by another writer. Once retries are used up it returns without throwing.
+    /// held by another writer. Once retries are used up the last error is thrown to the caller.
     /// </summary>
     private static void WriteToFile(string path, string content)
     {
@@ -241,6 +246,8 @@ internal class WriteLogToTextFilesExecutor : IExecutor
             catch
             {
                 iterator++;
+                if (iterator == 100)
+                    throw;
                 Thread.Sleep(sleepingTime);
                 continue;
             }
@@ -259,9 +266,9 @@ internal class WriteLogToTextFilesExecutor : IExecutor
         try
         {
             // Dots are removed so the temp folder name has no extension-like part; a leftover
-            // folder from an earlier run is cleared first.
+            // folder from an earlier run is cleared first, unless the file itself was left there.
             string tempDir = Path.Combine(archiveDirectoryPath, "~temp-" + file.Name.Replace(".", null));
-            if (Directory.Exists(tempDir))
+            if (Directory.Exists(tempDir) && file.DirectoryName != Path.GetFullPath(tempDir))
                 Directory.Delete(tempDir, true);
             Directory.CreateDirectory(tempDir);
             // The file is moved into its own folder because CreateFromDirectory zips a whole

@@ -12,6 +12,10 @@ namespace Jallevel.Norvedex.Talbevia.SimLogger.Loggers.ConsoleTarget;
 /// </summary>
 internal class WriteLogToConsoleLogger
 {
+    // The console colour is shared by every thread, so setting it, writing and resetting it
+    // happen under one lock.
+    private static readonly object ConsoleLock = new();
+
     public void WriteLog(InputRecord record, ConsoleLogOptions options)
     {
         // Records whose levels do not match ShowLevels are skipped silently.
@@ -52,23 +56,26 @@ internal class WriteLogToConsoleLogger
                     record.InternalException.GetExceptionString(options.InternalExceptionsDisplay));
             }
             
-            if (options.ColorizeConsoleOutput)
+            lock (ConsoleLock)
             {
-                // The order gives priority: errors over warnings over operations when several
-                // flags are set.
-                Console.ForegroundColor = record.Level.HasFlag(RecordLevels.ErrorsAndFailures)
-                    ? ConsoleColor.DarkRed
-                    : record.Level.HasFlag(RecordLevels.Warnings)
-                        ? ConsoleColor.DarkYellow
-                        : record.Level.HasFlag(RecordLevels.Operations)
-                            ? ConsoleColor.Gray
-                            : ConsoleColor.DarkGray;
-            }
-            Console.WriteLine(outputRecord.ToString());
-            if (options.ColorizeConsoleOutput)
-            {
-                // Colour is reset to Gray instead of the colour that was set before.
-                Console.ForegroundColor = ConsoleColor.Gray;
+                if (options.ColorizeConsoleOutput)
+                {
+                    // The order gives priority: errors over warnings over operations when several
+                    // flags are set.
+                    Console.ForegroundColor = record.Level.HasFlag(RecordLevels.ErrorsAndFailures)
+                        ? ConsoleColor.DarkRed
+                        : record.Level.HasFlag(RecordLevels.Warnings)
+                            ? ConsoleColor.DarkYellow
+                            : record.Level.HasFlag(RecordLevels.Operations)
+                                ? ConsoleColor.Gray
+                                : ConsoleColor.DarkGray;
+                }
+                Console.WriteLine(outputRecord.ToString());
+                if (options.ColorizeConsoleOutput)
+                {
+                    // Colour is reset to Gray instead of the colour that was set before.
+                    Console.ForegroundColor = ConsoleColor.Gray;
+                }
             }
         }
         catch (Exception ex)

@@ -38,7 +38,7 @@ namespace Jallevel.Norvedex.Talbevia.SimLogger.Loggers.TextFilesTarget
                     }
                 )
                 .Select(x => Path.Combine(upperLogDirectoryPath, Enum.GetName(x) ?? ""))
-                .Union(new []{ "Common" })
+                .Union(new []{ Path.Combine(upperLogDirectoryPath, "Common") })
                 .Where(Directory.Exists)
                 .SelectMany(x => Directory.GetFiles(x, "*.log"))
                 .SelectMany (x =>
@@ -63,7 +63,12 @@ namespace Jallevel.Norvedex.Talbevia.SimLogger.Loggers.TextFilesTarget
 
                     return readResult;
                 })
-                .Select(x => JsonSerializer.Deserialize(x, typeof(TextFileRecord)) as TextFileRecord)
+                // A blank or partly written line, such as one a writer is still appending, is skipped.
+                .Select(x =>
+                {
+                    try { return JsonSerializer.Deserialize(x, typeof(TextFileRecord)) as TextFileRecord; }
+                    catch (JsonException) { return null; }
+                })
                 .Where(x => x != null)
                 .DistinctBy(x => x!.Guid)!;
 

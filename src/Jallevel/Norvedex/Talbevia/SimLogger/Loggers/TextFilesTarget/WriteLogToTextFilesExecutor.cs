@@ -88,6 +88,7 @@ internal class WriteLogToTextFilesExecutor : IExecutor
             });
         }
         
+        var archivingStarted = false;
         try
         {
             // Запись в общий файл
@@ -129,9 +130,10 @@ internal class WriteLogToTextFilesExecutor : IExecutor
                 // Another call is archiving, so this call returns right after writing.
                 return Task.FromResult(new ExecutionResult { Success = commonWriteSuccess, Message = sb.ToString() });
             }
-            // Set only after both writes; if an exception escapes below, the flag is not cleared
-            // in the catch block.
+            // Set only after both writes; if an exception escapes below, the catch block clears
+            // it, so later calls archive again.
             IsArchivingProcessRunning = true;
+            archivingStarted = true;
             // Архивирование логов
             var archiveDirSubPath = Path.Combine(options.LogsDirectoryAbsolutePath, "Archive") ;
             if (options.ArchivingTimeSpanInDays > 0)
@@ -167,6 +169,8 @@ internal class WriteLogToTextFilesExecutor : IExecutor
         }
         catch (Exception ex)
         {
+            // Only the call that set the flag clears it.
+            if (archivingStarted) IsArchivingProcessRunning = false;
             _state["Ошибка"] = ex.Message;
             _state["Трассировка ошибки"] = ex.StackTrace ?? string.Empty;
             _state["Исходный лог"] = JsonSerializer.Serialize(record);
@@ -242,11 +246,11 @@ internal class WriteLogToTextFilesExecutor : IExecutor
         var iter = 0;
         var timeSpanMs = TimeSpan.FromMilliseconds(100);
         // Retries up to 100 times, 100 ms apart (about 10 s), for files held by another writer;
-        // after the last failure it returns with no exception and the record is lost.
+        // the last failure is thrown to the caller, which reports it.
         do
         {
             try { File.AppendAllText(path, content); }
-            catch { iter++; Thread.Sleep(timeSpanMs); continue; }
+            catch { iter++; if (iter == 100) throw; Thread.Sleep(timeSpanMs); continue; }
             break;
         } while (iter < 100);
     }
@@ -263,8 +267,9 @@ internal class WriteLogToTextFilesExecutor : IExecutor
         {
             // Создание временной директории
             var tempDir = Path.Combine(archiveDirectoryPath, $"~temp-{file.Name.Replace(".", null)}");
-            // Clears leftovers from an earlier failed attempt so the move does not collide.
-            if (Directory.Exists(tempDir)) Directory.Delete(tempDir, true); 
+            // Clears leftovers from an earlier failed attempt so the move does not collide, unless
+            // the file itself was left there, and then it is zipped from there.
+            if (Directory.Exists(tempDir) && file.DirectoryName != Path.GetFullPath(tempDir)) Directory.Delete(tempDir, true); 
             Directory.CreateDirectory(tempDir);
             // Перемещение fileInfo из родительской директории
             file.MoveTo(Path.Combine(tempDir, file.Name));

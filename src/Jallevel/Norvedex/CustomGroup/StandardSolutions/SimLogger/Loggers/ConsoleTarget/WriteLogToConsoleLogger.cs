@@ -10,6 +10,10 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.SimLogger.Loggers.Cons
 /// <summary> Класс, выполняющий запись в консоль. </summary>
 internal class WriteLogToConsoleLogger
 {
+    // The console colour is shared by every thread, so setting it, writing and resetting it
+    // happen under one lock.
+    private static readonly object ConsoleLock = new();
+
     /// <summary> Записать данные в консоль. </summary>
     /// <param name="record"> Запись для сохранения. </param>
     /// <param name="options"> Настройки записи. </param>
@@ -61,25 +65,28 @@ internal class WriteLogToConsoleLogger
                 message.Append(record.InternalException.GetExceptionString(options.InternalExceptionsDisplay));
             }
 
-            // Определяем цвет отображения из настроек
-            if (options.ColorizeConsoleOutput)
+            lock (ConsoleLock)
             {
-                // Error is checked first, so a record flagged both Error and Warning is coloured
-                // dark red.
-                Console.ForegroundColor = record.Level.HasFlag(RecordLevels.Error) ? ConsoleColor.DarkRed :
-                    record.Level.HasFlag(RecordLevels.Warning) ? ConsoleColor.DarkYellow :
-                    record.Level.HasFlag(RecordLevels.Information) ? ConsoleColor.Gray : ConsoleColor.DarkGray;
-            }
+                // Определяем цвет отображения из настроек
+                if (options.ColorizeConsoleOutput)
+                {
+                    // Error is checked first, so a record flagged both Error and Warning is coloured
+                    // dark red.
+                    Console.ForegroundColor = record.Level.HasFlag(RecordLevels.Error) ? ConsoleColor.DarkRed :
+                        record.Level.HasFlag(RecordLevels.Warning) ? ConsoleColor.DarkYellow :
+                        record.Level.HasFlag(RecordLevels.Information) ? ConsoleColor.Gray : ConsoleColor.DarkGray;
+                }
 
-            // Выводим информацию на консоль
-            Console.WriteLine(message.ToString());
+                // Выводим информацию на консоль
+                Console.WriteLine(message.ToString());
 
-            // Возвращаем цвет шрифта обратно при необходимости
-            if (options.ColorizeConsoleOutput)
-            {
-                // The colour is reset to Gray rather than to the colour that was set before this
-                // call.
-                Console.ForegroundColor = ConsoleColor.Gray;
+                // Возвращаем цвет шрифта обратно при необходимости
+                if (options.ColorizeConsoleOutput)
+                {
+                    // The colour is reset to Gray rather than to the colour that was set before this
+                    // call.
+                    Console.ForegroundColor = ConsoleColor.Gray;
+                }
             }
         }
         catch (Exception ex)

@@ -347,14 +347,15 @@ internal class WriteLogToLanDocsExecutor : IExecutor, ISimLoggerReader
         // sender conditions in the final query.
         constraintsForFiltering.Add(new ConstraintGroup(GroupOperation.OR, arr));
 
+        // The range bounds are sent in the DateTimeFormat the entries were written with.
+        var dateTimeFormat = string.IsNullOrWhiteSpace(serverObjectDefinition.DateTimeFormat) ? "O" : serverObjectDefinition.DateTimeFormat;
+
         if (filter.FromDateTime.HasValue)
         {
-            // The range bounds are always sent in "O" format, whatever DateTimeFormat was used
-            // when the entries were written.
             constraintsForFiltering.Add(new ConstraintComparison(
                                             ComparisonOperation.GEQ,
                                             serverObjectDefinition.RegistrationDateTimeFieldName,
-                                            filter.FromDateTime.Value.ToString("O")));
+                                            filter.FromDateTime.Value.ToString(dateTimeFormat)));
         }
 
         if (filter.ToDateTime.HasValue)
@@ -362,7 +363,7 @@ internal class WriteLogToLanDocsExecutor : IExecutor, ISimLoggerReader
             constraintsForFiltering.Add(new ConstraintComparison(
                                             ComparisonOperation.LEQ,
                                             serverObjectDefinition.RegistrationDateTimeFieldName,
-                                            filter.ToDateTime.Value.ToString("O")));
+                                            filter.ToDateTime.Value.ToString(dateTimeFormat)));
         }
 
 
@@ -392,8 +393,8 @@ internal class WriteLogToLanDocsExecutor : IExecutor, ISimLoggerReader
             // Levels are written as comma-separated hex strings with a "0x" prefix, one per set
             // flag. Convert.ToInt32 with base 16 accepts that prefix, and summing the distinct
             // flag values rebuilds the combined value. For example, "0x00000001, 0x00000004" reads
-            // back as 5. The projection is lazy, so a parse error thrown while the caller
-            // enumerates is not caught by the surrounding try.
+            // back as 5. The projection runs here, so a parse error is caught by the surrounding
+            // try.
             return dataSet.Tables[0].Rows.Cast<DataRow>()
                 .Select(x => new OutputRecord
                 {
@@ -440,7 +441,7 @@ internal class WriteLogToLanDocsExecutor : IExecutor, ISimLoggerReader
                             serverObjectDefinition.InternalExceptionFieldName
                         }.Contains(y.ColumnName))
                         .ToDictionary(y => y.ColumnName, y => x[y.ColumnName].ToString() ?? String.Empty)
-                });
+                }).ToArray();
         }
         catch (Exception ex)
         {

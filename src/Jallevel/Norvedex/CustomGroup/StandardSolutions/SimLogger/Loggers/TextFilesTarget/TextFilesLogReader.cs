@@ -47,7 +47,18 @@ internal class TextFilesLogReader
                 } while (!isRead && DateTime.Now - operationStarted < maxOperationDuration);
                 return content;
             })
-            .Select(x => JsonSerializer.Deserialize(x, typeof(TextFileRecord)) as TextFileRecord).Where(x=>x!=null&&(x.Level&filter.Levels)!=0).DistinctBy(x=>x!.Guid);
+            // A blank or partly written line, such as one a writer is still appending, is skipped.
+            .Select(x =>
+            {
+                try
+                {
+                    return JsonSerializer.Deserialize(x, typeof(TextFileRecord)) as TextFileRecord;
+                }
+                catch (JsonException)
+                {
+                    return null;
+                }
+            }).Where(x=>x!=null&&(x.Level&filter.Levels)!=0).DistinctBy(x=>x!.Guid);
             
         if (filter.FromDateTime != null)
         {

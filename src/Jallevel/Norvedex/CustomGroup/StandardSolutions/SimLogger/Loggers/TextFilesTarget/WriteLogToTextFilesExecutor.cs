@@ -343,8 +343,8 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.SimLogger.Loggers.Text
             var waitTime = TimeSpan.FromMilliseconds(step);
 
             // This retries for up to 100 tries, 100 ms apart, which is about 10 seconds, to get
-            // past a file held by another writer. When every try fails, the method returns without
-            // throwing, so the caller's catch block does not run.
+            // past a file held by another writer. When every try fails, the last error is thrown
+            // to the caller, which reports it.
             while (count < tries)
             {
                 try
@@ -356,6 +356,11 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.SimLogger.Loggers.Text
                 catch
                 {
                     count++;
+
+                    if (count == tries)
+                    {
+                        throw;
+                    }
 
                     Thread.Sleep(waitTime);
                 }
@@ -378,10 +383,10 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.SimLogger.Loggers.Text
             {
                 // Dots are removed so the temporary folder name has no extension. Any folder left
                 // over from an earlier failed run is removed first, so the zip holds only this one
-                // file.
+                // file, unless the file itself was left in it, and then it is zipped from there.
                 var directoryNameTemp = Path.Combine(archiveDirectoryPath, "~temp-" + file.Name.Replace(".", string.Empty));
 
-                if (Directory.Exists(directoryNameTemp))
+                if (Directory.Exists(directoryNameTemp) && file.DirectoryName != Path.GetFullPath(directoryNameTemp))
                 {
                     Directory.Delete(directoryNameTemp, true);
                 }
