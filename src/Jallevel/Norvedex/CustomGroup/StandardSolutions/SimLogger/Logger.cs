@@ -32,7 +32,7 @@ public sealed class Logger
         Console.OutputEncoding = Encoding.UTF8;
         _settings = options ?? new LoggerOptions();
         //настройки диспетчера задач
-        var settings = new TaskManagerSettings
+        var taskManagerSettings = new TaskManagerSettings
         {
             LoggingLevel = QueueExecutionManager.Tools.Logging.LoggingLevels.Errors,
             QueueLengthLimit = 100,
@@ -52,10 +52,10 @@ public sealed class Logger
             // Entries with blank names are skipped and get no task limit.
             foreach (var containerOptions in _settings.OtherContainersOptions.Where(container => !string.IsNullOrWhiteSpace(container.Name)))
             {
-                settings.TasksLimits.Add(TaskPrefix + containerOptions.Name, containerOptions.MaxThreadsCountLimit);
+                taskManagerSettings.TasksLimits.Add(TaskPrefix + containerOptions.Name, containerOptions.MaxThreadsCountLimit);
             }
         }
-        _taskManager = new TaskManager(settings);
+        _taskManager = new TaskManager(taskManagerSettings);
         // External readers are loaded from the same directory the task manager uses for external
         // executors.
         _externalReadersFactory = new Factory<ISimLoggerReader>(_settings.OtherContainersDirectory);
@@ -66,7 +66,7 @@ public sealed class Logger
     /// </summary>
     public void Log(InputRecord record)
     {
-        // Если тип записи не в перечне логгируемых or контейнеры не указаны , то отказываемся от записи
+        // Если тип записи не в перечне логгируемых или контейнеры не указаны , то отказываемся от записи
         if ((record.Level & _settings.RecordLevelsToLog) == RecordLevels.None || record.AddToContainers == 0)
         {
             // A level outside RecordLevelsToLog or an empty container mask drops the record
@@ -175,11 +175,11 @@ public sealed class Logger
                             // For a container named "Db", this loads type "WriteLogToDbExecutor"
                             // from "WriteLogToDbExecutor.dll".
                             var name = TaskPrefix+containerOptions.Name+"Executor";
-                            var readerClass = _externalReadersFactory.GetObject(name, name+".dll");
+                            var reader = _externalReadersFactory.GetObject(name, name+".dll");
                             // A container whose reader cannot be created is skipped without error.
-                            if (readerClass != null)
+                            if (reader != null)
                             {
-                                var logsFromExternal = readerClass.ReadLogs(filter, containerOptions).ToArray();
+                                var logsFromExternal = reader.ReadLogs(filter, containerOptions).ToArray();
                                 if(logsFromExternal.Any())
                                 {
                                     result.AddRange(logsFromExternal);
