@@ -212,11 +212,11 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.SimLogger.Loggers.Text
                     // Archive folder; only .log files are picked up. A file becomes a candidate
                     // once its last write is older than the window, for example more than 3 days
                     // ago when ArchivingTimeSpanInDays is 3.
-                    var candidatesToDelete = Directory.GetFiles(options.LogsDirectoryAbsolutePath, "*.log", SearchOption.AllDirectories)
-                                                      .Select(x => new FileInfo(x))
-                                                      .Where(x => DateTime.Now - x.LastWriteTime > timeToArchive).ToArray();
+                    var candidatesToArchive = Directory.GetFiles(options.LogsDirectoryAbsolutePath, "*.log", SearchOption.AllDirectories)
+                                                       .Select(x => new FileInfo(x))
+                                                       .Where(x => DateTime.Now - x.LastWriteTime > timeToArchive).ToArray();
                     
-                    foreach (var file in candidatesToDelete)
+                    foreach (var file in candidatesToArchive)
                     {
                         SendFileToArchive(file, archiveDirectoryPath);
                     }
