@@ -22,7 +22,7 @@ using ISimLoggerReader = Jallevel.Norvedex.CustomGroup.StandardSolutions.SimLogg
 namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.SimLogger.Loggers.LanDocsTarget;
 
 /// <summary>
-/// Executor для фоновой тхребы, чтобы процессы, логирующие не ждали ответа
+/// Executor для фоновой задачи, чтобы процессы, логирующие не ждали ответа
 /// </summary>
 internal class WriteLogToLanDocsExecutor : IExecutor, ISimLoggerReader
 {
@@ -40,7 +40,7 @@ internal class WriteLogToLanDocsExecutor : IExecutor, ISimLoggerReader
     {
         // Сначала проверка входных параметров
 
-        if (!(input is ExecutionInputData { LoggerOptions: not null, Record: not null }))
+        if (input is not ExecutionInputData { LoggerOptions: not null, Record: not null } executionInputData)
         {
             // Every check in this method reports failure through a completed Task with Success =
             // false rather than by throwing.
@@ -51,8 +51,6 @@ internal class WriteLogToLanDocsExecutor : IExecutor, ISimLoggerReader
                 OutputData = null
             });
         }
-
-        var executionInputData = (ExecutionInputData)input;
 
         // Parameters are looked up by the exact container name "LanDocs", whose task is
         // "WriteLogToLanDocs". A missing options list or no match both lead to the failure below.
@@ -336,7 +334,7 @@ internal class WriteLogToLanDocsExecutor : IExecutor, ISimLoggerReader
 
         //Конструкция для удобства формирования фильтров. Every record's levels field holds
         // 0x00000000 for None, so None is left out of the conditions.
-        var arr = Enum.GetValues<RecordLevels>()
+        var levelConstraints = Enum.GetValues<RecordLevels>()
             .Where(x => x != RecordLevels.None && filter.Levels.HasFlag(x))
             .Select(x => new ConstraintComparison(ComparisonOperation.LIKE, serverObjectDefinition.RecordLevelsFieldName,
                                                  ((Int32)x).ToString("X8")))
@@ -345,7 +343,7 @@ internal class WriteLogToLanDocsExecutor : IExecutor, ISimLoggerReader
 
         // The level conditions are ORed together. That group is then ANDed with the date and
         // sender conditions in the final query.
-        constraintsForFiltering.Add(new ConstraintGroup(GroupOperation.OR, arr));
+        constraintsForFiltering.Add(new ConstraintGroup(GroupOperation.OR, levelConstraints));
 
         // The range bounds are sent in the DateTimeFormat the entries were written with.
         var dateTimeFormat = string.IsNullOrWhiteSpace(serverObjectDefinition.DateTimeFormat) ? "O" : serverObjectDefinition.DateTimeFormat;
@@ -443,7 +441,7 @@ internal class WriteLogToLanDocsExecutor : IExecutor, ISimLoggerReader
                         .ToDictionary(y => y.ColumnName, y => x[y.ColumnName].ToString() ?? String.Empty)
                 }).ToArray();
         }
-        catch (Exception ex)
+        catch
         {
             // Any error from the query itself gives an empty list instead of an exception.
             return Array.Empty<OutputRecord>();
