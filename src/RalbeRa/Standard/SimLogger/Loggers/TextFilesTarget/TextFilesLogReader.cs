@@ -61,7 +61,7 @@ namespace RalbeRa.Standard.SimLogger.Loggers.TextFilesTarget
                 {
                     try
                     {
-                        return JsonSerializer.Deserialize(x, typeof(TextFileRecord)) as TextFileRecord;
+                        return JsonSerializer.Deserialize<TextFileRecord>(x);
                     }
                     catch (JsonException)
                     {

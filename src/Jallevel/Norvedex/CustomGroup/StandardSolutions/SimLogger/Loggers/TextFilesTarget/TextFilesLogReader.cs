@@ -52,7 +52,7 @@ internal class TextFilesLogReader
             {
                 try
                 {
-                    return JsonSerializer.Deserialize(x, typeof(TextFileRecord)) as TextFileRecord;
+                    return JsonSerializer.Deserialize<TextFileRecord>(x);
                 }
                 catch (JsonException)
                 {
