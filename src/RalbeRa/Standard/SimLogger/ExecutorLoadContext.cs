@@ -31,9 +31,9 @@ namespace RalbeRa.Standard.SimLogger
             return LoadFromAssemblyPath(assemblyPath);
         }
 
-        protected override IntPtr LoadUnmanagedDll(string assemblyName)
+        protected override IntPtr LoadUnmanagedDll(string unmanagedDllName)
         {
-            var libraryPath = _resolver.ResolveUnmanagedDllToPath(assemblyName);
+            var libraryPath = _resolver.ResolveUnmanagedDllToPath(unmanagedDllName);
 
             if (libraryPath == null)
             {

@@ -35,9 +35,9 @@ namespace Jallevel.Norvedex.Talbevia.SimLogger
         /// Native libraries are looked up through the same resolver; IntPtr.Zero hands the lookup
         /// back to the runtime's default probing.
         /// </summary>
-        protected override IntPtr LoadUnmanagedDll(String assemblyName)
+        protected override IntPtr LoadUnmanagedDll(String unmanagedDllName)
         {
-            string? path = _resolver.ResolveUnmanagedDllToPath(assemblyName);
+            string? path = _resolver.ResolveUnmanagedDllToPath(unmanagedDllName);
             if (path != null)
             {
                 return LoadUnmanagedDllFromPath(path);

@@ -26,9 +26,9 @@ internal class ExecutorLoadContext : AssemblyLoadContext
         return resolvedPath == null ? null : LoadFromAssemblyPath(resolvedPath);
     }
 
-    protected override nint LoadUnmanagedDll(string assemblyName)
+    protected override nint LoadUnmanagedDll(string unmanagedDllName)
     {
-        var libraryPath = _resolver.ResolveUnmanagedDllToPath(assemblyName);
+        var libraryPath = _resolver.ResolveUnmanagedDllToPath(unmanagedDllName);
         // IntPtr.Zero makes the runtime fall back to its default native library search.
         return libraryPath == null ? IntPtr.Zero : LoadUnmanagedDllFromPath(libraryPath);
     }

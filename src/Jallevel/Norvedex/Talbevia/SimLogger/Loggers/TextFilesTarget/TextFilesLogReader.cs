@@ -66,7 +66,7 @@ namespace Jallevel.Norvedex.Talbevia.SimLogger.Loggers.TextFilesTarget
                 // A blank or partly written line, such as one a writer is still appending, is skipped.
                 .Select(x =>
                 {
-                    try { return JsonSerializer.Deserialize(x, typeof(TextFileRecord)) as TextFileRecord; }
+                    try { return JsonSerializer.Deserialize<TextFileRecord>(x); }
                     catch (JsonException) { return null; }
                 })
                 .Where(x => x != null)
