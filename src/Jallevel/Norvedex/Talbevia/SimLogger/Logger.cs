@@ -255,8 +255,7 @@ namespace Jallevel.Norvedex.Talbevia.SimLogger
                     case RecordContainers.TextFilesStorage:
                         // A missing directory or a failed read returns null here, which simply
                         // adds no records.
-                        var textFileRecord = new TextFilesLogReader().ReadFromFiles(filter, _settings.TextFilesOptions.LogsDirectoryAbsolutePath);
-                        var readResult = textFileRecord?.ToArray();
+                        var readResult = new TextFilesLogReader().ReadFromFiles(filter, _settings.TextFilesOptions.LogsDirectoryAbsolutePath)?.ToArray();
                         if (readResult != null && readResult.Any())
                         {
                             logs.AddRange(readResult);
@@ -270,9 +269,9 @@ namespace Jallevel.Norvedex.Talbevia.SimLogger
                                 var readerName = TaskPrefix + otherContainer.Name + "Executor";
                                 // Reader types are cached by name so each plug-in assembly is
                                 // loaded once, not on every read.
-                                var currentTypeMap = OtherLogReaderTypesCache.GetValueOrDefault(readerName);
+                                var readerType = OtherLogReaderTypesCache.GetValueOrDefault(readerName);
 
-                                if (currentTypeMap == null)
+                                if (readerType == null)
                                 {
                                     if (!Directory.Exists(_settings.OtherContainersDirectory)) // Если библиотек, из которых можно читать логи, нет
                                     {
@@ -293,13 +292,13 @@ namespace Jallevel.Norvedex.Talbevia.SimLogger
                                         continue;
                                     }
 
-                                    var pathForUse = Directory
+                                    var executorAssemblyPath = Directory
                                         .GetFiles(
                                             Path.Combine(_settings.OtherContainersDirectory, TaskPrefix + otherContainer.Name + "Executor"),
                                             TaskPrefix + otherContainer.Name + "Executor.dll", SearchOption.AllDirectories
                                     ).FirstOrDefault();
 
-                                    if (pathForUse == null)
+                                    if (executorAssemblyPath == null)
                                     {
                                         continue;
                                     }
@@ -309,20 +308,20 @@ namespace Jallevel.Norvedex.Talbevia.SimLogger
                                         // A non-collectible context per plug-in means a loaded
                                         // assembly stays in memory for the process lifetime.
                                         var loadContext = new ExecutorLoadContext("ReadLogs" + otherContainer.Name + "DynamicExecutorContext",
-                                            pathForUse);
+                                            executorAssemblyPath);
 
-                                        var executorAssembly = loadContext.LoadFromAssemblyPath(pathForUse);
+                                        var executorAssembly = loadContext.LoadFromAssemblyPath(executorAssemblyPath);
 
                                         // The first concrete ISimLoggerReader whose name contains
                                         // the store name is taken, so for store "Db" the names
                                         // "DbReader" and "MyDbX" both match.
-                                        currentTypeMap = executorAssembly.GetTypes().Where
+                                        readerType = executorAssembly.GetTypes().Where
                                             (type => typeof(ISimLoggerReader).IsAssignableFrom(type) && !type.IsInterface)
                                                 .FirstOrDefault(x => x.Name.Contains(otherContainer.Name));
 
-                                        if (currentTypeMap != null)
+                                        if (readerType != null)
                                         {
-                                            OtherLogReaderTypesCache[readerName] = currentTypeMap;
+                                            OtherLogReaderTypesCache[readerName] = readerType;
                                         }
                                         else
                                         {
@@ -337,14 +336,14 @@ namespace Jallevel.Norvedex.Talbevia.SimLogger
                                     }
                                 }
 
-                                if (currentTypeMap == null)
+                                if (readerType == null)
                                 {
                                     continue;
                                 }
 
                                 // A new reader instance is created for every read, and it needs a
                                 // public parameterless constructor.
-                                var logReader = (ISimLoggerReader?)Activator.CreateInstance(currentTypeMap);
+                                var logReader = (ISimLoggerReader?)Activator.CreateInstance(readerType);
                                 if (logReader != null)
                                 {
                                     // An exception thrown by a plug-in reader is not caught here

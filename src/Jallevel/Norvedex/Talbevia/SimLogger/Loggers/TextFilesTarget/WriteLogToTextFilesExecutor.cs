@@ -205,23 +205,23 @@ internal class WriteLogToTextFilesExecutor : IExecutor
             throw new ArgumentNullException($"{nameof(baseLogsDirectory)} или {nameof(logLevelName)} - не заполнены.");
         }
 
-        var maxLevelPath = Path.Combine(baseLogsDirectory, logLevelName); 
+        var levelDirectoryPath = Path.Combine(baseLogsDirectory, logLevelName); 
         
-        if (!Directory.Exists(maxLevelPath))
-            Directory.CreateDirectory(maxLevelPath);
+        if (!Directory.Exists(levelDirectoryPath))
+            Directory.CreateDirectory(levelDirectoryPath);
 
         // Local calendar date; a new day starts at number 0 because only files with today's prefix
         // are searched.
         var dateString = DateTime.Today.ToString("yyyy-MM-dd");
         // Создаем объект LogFileInfo на основе найденных файлов лога. Если таких нет, то с нуля.
-        var logFileInfo = Directory.GetFiles(maxLevelPath, $"{dateString}*.log")
+        var logFileInfo = Directory.GetFiles(levelDirectoryPath, $"{dateString}*.log")
                               .Select(x =>
                               {
-                                  var y = new LogFileInfo(); 
+                                  var info = new LogFileInfo(); 
                                   // Files whose names do not split into four dot-separated parts
                                   // are ignored instead of failing the lookup.
-                                  try{ y.InitFromPath(x); }catch{ return null; }
-                                  return y;
+                                  try{ info.InitFromPath(x); }catch{ return null; }
+                                  return info;
                               })
                               .Where(x => x is not null)
                               .MaxBy(x => x!.Number)
@@ -234,7 +234,7 @@ internal class WriteLogToTextFilesExecutor : IExecutor
             logFileInfo.Number += 1;
         }
         
-        return Path.Combine(maxLevelPath, logFileInfo.GetName());
+        return Path.Combine(levelDirectoryPath, logFileInfo.GetName());
     }
     /// <summary>
     /// Пишет переданную строку в указанный файл. 
@@ -244,13 +244,13 @@ internal class WriteLogToTextFilesExecutor : IExecutor
     private static void WriteToFile(string path, string content)
     {
         var iter = 0;
-        var timeSpanMs = TimeSpan.FromMilliseconds(100);
+        var waitTime = TimeSpan.FromMilliseconds(100);
         // Retries up to 100 times, 100 ms apart (about 10 s), for files held by another writer;
         // the last failure is thrown to the caller, which reports it.
         do
         {
             try { File.AppendAllText(path, content); }
-            catch { iter++; if (iter == 100) throw; Thread.Sleep(timeSpanMs); continue; }
+            catch { iter++; if (iter == 100) throw; Thread.Sleep(waitTime); continue; }
             break;
         } while (iter < 100);
     }
@@ -297,12 +297,12 @@ internal class WriteLogToTextFilesExecutor : IExecutor
         {
             var fileInfo = new FileInfo(filePath);
             if (fileInfo.Exists == false) throw new ArgumentException($"{nameof(filePath)} - не существует.");
-            var fsegments = fileInfo.Name.Split('.');
-            if (fsegments.Length != 4) throw new ArgumentException($"{nameof(fileInfo)} - выбран неверный файл.");
-            DateString = fsegments[0];
-            Level = fsegments[1];
+            var parts = fileInfo.Name.Split('.');
+            if (parts.Length != 4) throw new ArgumentException($"{nameof(fileInfo)} - выбран неверный файл.");
+            DateString = parts[0];
+            Level = parts[1];
             // An unparsable number counts as 0.
-            Number = int.TryParse(fsegments[2], out var val) ? val : 0;
+            Number = int.TryParse(parts[2], out var val) ? val : 0;
             // Size in MB: 1,048,576 bytes = 1 MB, so a 3,145,728-byte file gives 3.0.
             FileMbSize = fileInfo.Length / 1_048_576d;
         }
