@@ -18,7 +18,7 @@ internal class WriteLogToConsoleLogger
     {
         // When any standard stream is redirected, console colours are left unchanged, here and in
         // the error handler.
-        bool writeColorized = Console.IsErrorRedirected || Console.IsInputRedirected || Console.IsOutputRedirected;
+        bool anyStreamRedirected = Console.IsErrorRedirected || Console.IsInputRedirected || Console.IsOutputRedirected;
         if (record == null || options == null || (options.ShowLevels & record.Level) == RecordLevels.None)
             return;
         try
@@ -67,7 +67,7 @@ internal class WriteLogToConsoleLogger
             {
                 // Checks run from most to least severe, so a record with several flags takes the
                 // colour of the highest one.
-                if (options.ColorizeConsoleOutput && !writeColorized)
+                if (options.ColorizeConsoleOutput && !anyStreamRedirected)
                     Console.ForegroundColor =
                         record.Level.HasFlag(RecordLevels.Error) ? ConsoleColor.DarkRed :
                         record.Level.HasFlag(RecordLevels.Warning) ? ConsoleColor.DarkYellow :
@@ -77,7 +77,7 @@ internal class WriteLogToConsoleLogger
                 Console.WriteLine(resultString.ToString());
 
                 // Colour is reset to Gray, not to the console's previous colour.
-                if (options.ColorizeConsoleOutput && !writeColorized)
+                if (options.ColorizeConsoleOutput && !anyStreamRedirected)
                     Console.ForegroundColor = ConsoleColor.Gray;
             }
         }
@@ -85,10 +85,10 @@ internal class WriteLogToConsoleLogger
         {
             // Errors are printed to the console, not rethrown, so a logging failure never reaches
             // the caller.
-            if (!writeColorized)
+            if (!anyStreamRedirected)
                 Console.ForegroundColor = ConsoleColor.Red;
             Console.WriteLine("ГЛОБАЛЬНАЯ ОШИБКА ЗАПИСИ В КОНСОЛЬ:" + e.Message);
-            if (!writeColorized)
+            if (!anyStreamRedirected)
                 Console.ForegroundColor = ConsoleColor.Gray;
         }
     }

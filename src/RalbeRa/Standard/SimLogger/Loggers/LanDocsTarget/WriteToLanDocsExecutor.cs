@@ -39,7 +39,7 @@ namespace RalbeRa.Standard.SimLogger.Loggers.LanDocsTarget
         {
             // Every validation failure returns a failed result instead of throwing, so a caller
             // only ever sees ExecutionResult.
-            if (input is not ExecutionInputData exData || exData.LoggerOptions == null || exData.Record == null)
+            if (input is not ExecutionInputData inputData || inputData.LoggerOptions == null || inputData.Record == null)
                 return Task.FromResult(new ExecutionResult()
                 {
                     Success = false,
@@ -48,7 +48,7 @@ namespace RalbeRa.Standard.SimLogger.Loggers.LanDocsTarget
                 });
 
             //Получение опций записи в LanDocs для дочернего контейнера
-            var containerOptions = exData.LoggerOptions.OtherContainersOptions?
+            var containerOptions = inputData.LoggerOptions.OtherContainersOptions?
                 .FirstOrDefault(x => x.Name == "WriteToLanDocsExecutor")?
                 .Parameters;
             if (containerOptions == null)
@@ -140,7 +140,7 @@ namespace RalbeRa.Standard.SimLogger.Loggers.LanDocsTarget
 
                 // получение значения флага указателей на ошибку
                 string internalExceptionString = string.Empty;
-                if (exData.Record.InternalException != null)
+                if (inputData.Record.InternalException != null)
                 {
                     // The mode chooses how much of the exception is stored. DoNotDisplay stores
                     // only the fixed marker text, HideDetails stores the top-level message,
@@ -150,9 +150,9 @@ namespace RalbeRa.Standard.SimLogger.Loggers.LanDocsTarget
                     internalExceptionString = objectDefinition.ExceptionsDisplayTypes switch
                     {
                         ExceptionsDisplayTypes.DoNotDisplay => "InternalException",
-                        ExceptionsDisplayTypes.HideDetails => exData.Record.InternalException.Message,
-                        ExceptionsDisplayTypes.ShowAllExceptions => BuildErrorDescriptionText(exData.Record.InternalException),
-                        ExceptionsDisplayTypes.TransferEnvironmentNotSupported => exData.Record.InternalException.ToString(),
+                        ExceptionsDisplayTypes.HideDetails => inputData.Record.InternalException.Message,
+                        ExceptionsDisplayTypes.ShowAllExceptions => BuildErrorDescriptionText(inputData.Record.InternalException),
+                        ExceptionsDisplayTypes.TransferEnvironmentNotSupported => inputData.Record.InternalException.ToString(),
                         _ => string.Empty,
                     };
                 }
@@ -174,22 +174,22 @@ namespace RalbeRa.Standard.SimLogger.Loggers.LanDocsTarget
                         objectDefinition.InternalExceptionFieldName,
                     }
                     // Дополнительные колонки
-                    .Concat(exData.Record.AdditionalInformation?.Keys.ToArray() ?? Array.Empty<string>())
+                    .Concat(inputData.Record.AdditionalInformation?.Keys.ToArray() ?? Array.Empty<string>())
                     .ToArray(),
                     // Значения колонок из описания логгера
                     new[]
                     {
                         DateTime.Now.ToString(string.IsNullOrWhiteSpace(objectDefinition.DateTimeFormat) ? "O" : objectDefinition.DateTimeFormat),
                         Enum.GetValues<RecordLevels>()
-                            .Where(x => ((RecordLevels)exData.Record.Level).HasFlag(x))
+                            .Where(x => inputData.Record.Level.HasFlag(x))
                             .Select(x => "0x" + ((int)x).ToString("X8"))
                             .Aggregate((a, b) => a + ", " + b),
-                        exData.Record.SenderId ?? string.Empty,
-                        exData.Record.Message,
+                        inputData.Record.SenderId ?? string.Empty,
+                        inputData.Record.Message,
                         internalExceptionString,
                     }
                     // Дополнительные колонки
-                    .Concat(exData.Record.AdditionalInformation?.Values.ToArray() ?? Array.Empty<string>())
+                    .Concat(inputData.Record.AdditionalInformation?.Values.ToArray() ?? Array.Empty<string>())
                     .ToArray()
                 );
 
