@@ -77,7 +77,7 @@ internal class WriteLogToTextFilesExecutor : IExecutor
         bool archivingStarted = false;
         try
         {
-            bool awaitedRecordIsWritten = false;
+            bool commonFileIsWritten = false;
             StringBuilder exceptionResult = new();
             if (options.WriteToCommonFile)
             {
@@ -90,7 +90,7 @@ internal class WriteLogToTextFilesExecutor : IExecutor
                     WriteToFile(commonPath, jsonString);
                     // Success reflects only the shared file; a failed per-level write is reported
                     // only in Message.
-                    awaitedRecordIsWritten = true;
+                    commonFileIsWritten = true;
                 }
                 catch (Exception e)
                 {
@@ -121,7 +121,7 @@ internal class WriteLogToTextFilesExecutor : IExecutor
             if (IsArchivingProcessRunning)
                 return Task.FromResult(new ExecutionResult()
                 {
-                    Success = awaitedRecordIsWritten,
+                    Success = commonFileIsWritten,
                     Message = exceptionResult.ToString()
                 });
 
@@ -158,7 +158,7 @@ internal class WriteLogToTextFilesExecutor : IExecutor
             IsArchivingProcessRunning = false;
             return Task.FromResult(new ExecutionResult()
             {
-                Success = awaitedRecordIsWritten,
+                Success = commonFileIsWritten,
                 Message = exceptionResult.ToString()
             });
         }
